@@ -3,7 +3,6 @@ using System.Threading;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 
 namespace AlgoBdmDesignObsariaS12Z

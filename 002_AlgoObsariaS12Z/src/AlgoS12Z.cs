@@ -5,10 +5,9 @@ using AlgoBase;
 using AlgoBdmDesignObsariaS12Z;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using Newtonsoft.Json;
 using ViperExceptions;
 

@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoBase;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using ViperExceptions;
 
 namespace AlgoObsariaS12Z
@@ -87,6 +87,6 @@ namespace AlgoObsariaS12Z
             return null;
         }
 
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

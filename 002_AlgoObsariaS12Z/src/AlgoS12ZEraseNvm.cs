@@ -6,9 +6,8 @@ using AlgoPhy;
 using AlgoFoundation;
 using AlgoBase;
 
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoObsariaS12Z
@@ -221,6 +220,6 @@ namespace AlgoObsariaS12Z
         }
 
         #endregion
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     }
 }

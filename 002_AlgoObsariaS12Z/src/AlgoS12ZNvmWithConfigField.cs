@@ -2,17 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
-using DevDrvMgr;
-using DevDrvMgr.Device.Viper;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using static DevDrvMgr.Device.Viper.ViperGateway;
-using AlbeRo.Viper.DriverInterface.Driver.SpecialFeature;
+using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
 using AlgoPhy;
 using AlgoFoundation;
-using AlgoBdmDesignS12Z;
+using AlgoBdmDesignObsariaS12Z;
 
 namespace AlgoObsariaS12Z
 {
@@ -59,7 +56,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZWriteFlashWithCfg : IConsumeDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private uint _startOffset;
@@ -111,8 +108,7 @@ namespace AlgoObsariaS12Z
                     }
                 }
 
-                // _startOffset is the region-relative offset with no MemoryMapOffset added. Read,
-                // by contrast, adds the map offset.
+                // _startOffset is the target address with MemoryMapOffset added, as in Read.
                 _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startOffset, _inputDataLen, _parms.ProgramTimeout, 0x6,
                     _parms.FlashDriver.DataBufferAddress, _parms.FlashDriver.DataBufferLength);
 
@@ -141,9 +137,9 @@ namespace AlgoObsariaS12Z
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                // Example: start slice 3 with 0x200-byte slices gives offset 0x600. The product is
-                // truncated to uint.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                // Example: start slice 1 with 0x200-byte slices at map offset 0xFE0000 gives 0xFE0200.
+                // The sum is truncated to uint.
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)
@@ -180,7 +176,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZVerifyFlashWithCfg : IConsumeDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
@@ -202,8 +198,8 @@ namespace AlgoObsariaS12Z
                 S12ZHelper.WriteDebugLine(
                     $"DUT{_parms.DutId}: Entering BeginWrite Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
 
-                // The data to compare is not passed here; only the region-relative offset and the
-                // length are.
+                // The data to compare is not passed here; only the target address and the length
+                // are.
                 _parms.AlgoBdmDesignS12Z.StartVerifyMemoryDma(_startOffset, _inputDataLen);
 
                 S12ZHelper.WriteDebugLine(
@@ -230,7 +226,7 @@ namespace AlgoObsariaS12Z
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)
@@ -266,7 +262,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZReadFlashWithCfg : IProduceDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private uint _startOffset;

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using AlgoBdmDesignS12Z;
+using AlgoBdmDesignObsariaS12Z;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverBase.Driver;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverBase.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoObsariaS12Z
@@ -33,7 +33,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZWriteProgramIfr : IConsumeDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private uint _startOffset;
@@ -131,7 +131,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZVerifyProgramIfr : IConsumeDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
@@ -240,7 +240,7 @@ namespace AlgoObsariaS12Z
         [Serializable]
         public class AlgoS12ZReadProgramIfr : IProduceDataV3
         {
-            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private uint _startOffset;

@@ -1,12 +1,8 @@
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.Utilities.Lumen;
-using DevDrvMgr;
-using DevDrvMgr.Device.Viper;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading;
-using static DevDrvMgr.Device.Viper.ViperGateway;
 using AlgoPhy;
 
 namespace AlgoObsariaS12Z
