@@ -76,9 +76,9 @@ namespace AlgoObsariaS12Z
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                // The offset is relative to the region and excludes MemoryMapOffset, unlike the
-                // read path; the DMA call receives this offset as given.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                // The target address adds the region's MemoryMapOffset, as the read path does; the
+                // DMA call receives this address as given.
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
                 // Offsets below FlashStartAddress take the data-flash command and all others the
                 // program-flash command, so one region must not straddle that boundary.
                 if (_startOffset < _parms.FlashStartAddress)
@@ -177,9 +177,8 @@ namespace AlgoObsariaS12Z
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                // As in programming, the offset is region-relative and does not add
-                // MemoryMapOffset.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                // As in programming, the address adds MemoryMapOffset.
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)
@@ -268,7 +267,7 @@ namespace AlgoObsariaS12Z
             {
                 _currentRegion = region;
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
-                // Unlike program and verify, the read address adds the region's map offset; it is
+                // As in program and verify, the read address adds the region's map offset; it is
                 // truncated to uint, so offsets above 32 bits wrap.
                 _readStartAddress = _startOffset + (uint)_currentRegion.MemoryMapOffset;
             }
