@@ -11,7 +11,7 @@ namespace DataIO.Viper.DriverInterface.Driver
 
     public interface IOperation
     {
-        bool Enabled { get; set; }
+        bool Enabled { get; }
 
         string Name { get; }
 
