@@ -159,8 +159,7 @@ namespace AlgoPhy
                     _bdccsr = (ushort)(a & ~(uint)BdcReadOnly | (uint)(_bdccsr & BdcReadOnly));
                     return Ok;
                 case 0x15:                  // BDM_ERASE
-                    Fill(PFlashStart, PFlashEnd - PFlashStart);
-                    Fill(EepromStart, EepromEnd - EepromStart);
+                    EraseAll();
                     _chip[Fsec] = 0xFE;
                     _secured = false;
                     _bdccsr |= BdcUnsec;
@@ -269,7 +268,7 @@ namespace AlgoPhy
             {
                 _chip[Fstat] &= (byte)~(value & 0x30);
             }
-            else if (!Nvm.Any(area => address >= area.Start && address < area.End))
+            else if (!Nvm.Any(area => InArea(address, 1, area.Start, area.End)))
             {
                 _chip[address] = value;
             }
@@ -308,8 +307,7 @@ namespace AlgoPhy
                     phrase.CopyTo(_chip, record);
                     return Status(0, Ok);
                 case 0x08:                  // ERASE_ALL_BLOCKS
-                    Fill(PFlashStart, PFlashEnd - PFlashStart);
-                    Fill(EepromStart, EepromEnd - EepromStart);
+                    EraseAll();
                     return Status(0, Ok);
                 case 0x0A:                  // ERASE_P_SECTOR
                     if (!InArea(address, 1, PFlashStart, PFlashEnd))
@@ -374,6 +372,15 @@ namespace AlgoPhy
         private bool Blank(uint start, uint length)
         {
             return _chip.AsSpan((int)start, (int)length).IndexOfAnyExcept((byte)0xFF) < 0;
+        }
+
+        /// <summary>
+        /// Erases P-Flash and EEPROM; the Program Once field cannot be erased.
+        /// </summary>
+        private void EraseAll()
+        {
+            Fill(PFlashStart, PFlashEnd - PFlashStart);
+            Fill(EepromStart, EepromEnd - EepromStart);
         }
 
         private void Fill(uint start, uint length)
