@@ -11,7 +11,7 @@ namespace AlgoObsariaS12Z.Tests
     /// </summary>
     internal static class Bench
     {
-        public static AlgoS12Z Init(S12ZDeviceStandIn device, JobProgVerifyProcess job = JobProgVerifyProcess.Reprogram, int bce = 4)
+        public static AlgoS12Z Init(IAlgoFpgaApi device, JobProgVerifyProcess job = JobProgVerifyProcess.Reprogram, int bce = 4)
         {
             var algo = new AlgoS12Z { FpgaApi = device, DutId = 1, JobProcessEnum = job, JobBceProcessEnum = (JobBceProcess)bce };
             algo.Init();

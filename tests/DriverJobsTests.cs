@@ -105,7 +105,7 @@ namespace AlgoObsariaS12Z.Tests
                 Bench.Run(Bench.Init(device, JobProgVerifyProcess.VerifyAnyway), device, ExecutionFlowType.Process, Bench.Image(algo, 3), 0));
             Assert.Contains("Device secured", e.Message);
 
-            algo = Bench.Init(device);
+            algo = Bench.Init(new SlowEraseDevice(device));
             var image = Bench.Image(algo, 4);
             Bench.Run(algo, device, ExecutionFlowType.Process, image, 0, 1, 2);
             Assert.Equal(image[..OnceField], Bench.Read(device, 0, 1, 2)[..OnceField]);
@@ -136,7 +136,7 @@ namespace AlgoObsariaS12Z.Tests
             var e = Assert.Throws<ViperException>(() => Bench.Run(Bench.Init(device, bce: 2), device, ExecutionFlowType.Process, null));
             Assert.Equal("DUT 1: Device not blank!", e.Message);
 
-            algo = Bench.Init(device);
+            algo = Bench.Init(new SlowEraseDevice(device));
             Bench.Run(algo, device, ExecutionFlowType.Process, null);
             var blank = Enumerable.Repeat((byte)0xFF, OnceField).ToArray();
             blank[ConfigField + 15] = 0xFE;

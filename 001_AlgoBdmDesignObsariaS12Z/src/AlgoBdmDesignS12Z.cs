@@ -506,9 +506,8 @@ namespace AlgoBdmDesignObsariaS12Z
 
             _api.MBWriteMemory(timeout, MbRegister.MB_APP_TIMEOUT, false);
             _api.MBWriteMemory(MbCommands.BDM_ERASE, MbRegister.MB_COMMAND_WORD, false);
-            // Polls for about 1 s, while the erase timeout passed to the MB may be longer. A long
-            // erase can then be reported as failed before the MB has finished.
-            ret.Fail = MbGetStatusWord(1000) != 0 ? true : false;
+            // Polls for as long as the erase timeout passed to the MB.
+            ret.Fail = MbGetStatusWord(timeout) != 0 ? true : false;
 
             if (ret.Fail == true)
             {
@@ -944,8 +943,8 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(data3, MbRegister.MB_PARAM_E, false);
 
             _api.MBWriteMemory(MbCommands.EXEC_CCOB, MbRegister.MB_COMMAND_WORD, false);
-            // Waits about 1 s no matter what timeout is given to the flash app.
-            ret.Fail = MbGetStatusWord(TIMEOUT_1_SEC) != 0 ? true : false;
+            // Waits as long as the timeout given to the flash app.
+            ret.Fail = MbGetStatusWord(timeout) != 0 ? true : false;
 
             // Device data is read even when the command succeeds, and only its low byte is kept.
             ret.ResponseValue = (byte)_api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);

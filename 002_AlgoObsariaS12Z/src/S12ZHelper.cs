@@ -62,9 +62,8 @@ namespace AlgoObsariaS12Z
             }
 
             // Writes out a partial last line. If the count ends on an exact multiple of 32, that
-            // line was already logged. Note that a null buffer leaves count at 0, so startText is
-            // not logged.
-            if (count % 32 != 0)
+            // line was already logged. A null or empty buffer logs startText alone.
+            if (count % 32 != 0 || buffer == null || buffer.Length == 0)
             {
                 Logger.Info(outStr.ToString());
             }
