@@ -202,7 +202,7 @@ namespace AlgoBdmDesignObsariaS12Z
         /// </summary>
         /// <param name="timeoutMs">Timeout in msec</param>
         /// <returns>MB command or status word</returns>
-        private uint WaitCommandExecution(long timeoutMs = (long)AlgoBdmDesignS12Z.TIMEOUT_100_MSEC)
+        private uint WaitCommandExecution(long timeoutMs = TIMEOUT_100_MSEC)
         {
             // Starts non-zero so that a zero timeout, which skips the loop, is reported as a
             // pending command rather than as success.
@@ -219,7 +219,7 @@ namespace AlgoBdmDesignObsariaS12Z
                     break;
                 }
 
-                Thread.Sleep((int)1);
+                Thread.Sleep(1);
             }
 
             //command timeout present? If not command execution was successfull!
@@ -235,14 +235,14 @@ namespace AlgoBdmDesignObsariaS12Z
             // The status poll is fixed at 1000 rounds of about 1 ms each and does not depend on
             // timeoutMs. It stops only on 0 or 1. Any other value still present after the last
             // round is returned as it is.
-            for (int i=0; i<1000; i++)
+            for (int i=0; i<TIMEOUT_1_SEC; i++)
             {
                 mbStatus = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
                 if ((mbStatus == 0) || (mbStatus == 1))
                 {
                     break;
                 }
-                Thread.Sleep((int)1);
+                Thread.Sleep(1);
             }
           
             return mbStatus;
@@ -254,7 +254,7 @@ namespace AlgoBdmDesignObsariaS12Z
         /// </summary>
         /// <param name="timeoutMs">Timeout in msec</param>
         /// <returns>Status word value</returns>
-        public uint MbGetStatusWord(long timeoutMs = (long)AlgoBdmDesignS12Z.TIMEOUT_100_MSEC)
+        public uint MbGetStatusWord(long timeoutMs = TIMEOUT_100_MSEC)
         {
             uint mbStatus = 1;
 
@@ -262,14 +262,14 @@ namespace AlgoBdmDesignObsariaS12Z
             // example, TIMEOUT_DMA_OPERATION (10000) gives up to 10001 reads at 1 ms apart. Only
             // zero ends the loop early, so a fail code keeps it polling until the timeout runs
             // out.
-            for (int i=0; i<(timeoutMs/1+1); i++)
+            for (int i=0; i<(timeoutMs+1); i++)
             {
                 mbStatus = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
                 if (mbStatus == 0)
                 {
                     break;
                 }
-                Thread.Sleep((int)1);
+                Thread.Sleep(1);
             }
 
             // After a timeout this returns the last value read, which may be a fail code or a
@@ -282,18 +282,18 @@ namespace AlgoBdmDesignObsariaS12Z
         /// throws instead of returning a status, so callers of the DMA start methods only get here
         /// once the MB is ready for the host-side transfer.
         /// </summary>
-        public void MbGetControlWord(long timeoutMs = (long)AlgoBdmDesignS12Z.TIMEOUT_100_MSEC)
+        public void MbGetControlWord(long timeoutMs = TIMEOUT_100_MSEC)
         {
             uint mbStatus = 1;
 
-            for (int i=0; i<(timeoutMs/1+1); i++)
+            for (int i=0; i<(timeoutMs+1); i++)
             {
                 mbStatus = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD, false);
                 if (mbStatus == 0)
                 {
                     break;
                 }
-                Thread.Sleep((int)1);
+                Thread.Sleep(1);
             }
 
             if (mbStatus != 0)
@@ -313,9 +313,9 @@ namespace AlgoBdmDesignObsariaS12Z
             MbApiResponse ret = new MbApiResponse();
 
             // Any non-zero status word, including the STATUS_FAIL value 1, counts as failure.
-            ret.Fail = MbGetStatusWord(TIMEOUT_DMA_OPERATION) == 0 ? false : true;
+            ret.Fail = MbGetStatusWord(TIMEOUT_DMA_OPERATION) != 0;
 
-            if (ret.Fail == true)
+            if (ret.Fail)
             {
                 // The four error registers are read only after a failure. Their contents are only
                 // meaningful once the MB has reported an error.
@@ -377,11 +377,9 @@ namespace AlgoBdmDesignObsariaS12Z
             }
 
             //read last setup reg.0f if MB was died befor
-            uint LastSmBank;
-
             // The value read here is not used. It is only the read access on this register that
             // happens.
-            LastSmBank = _api.MBReadMemory(MbRegister.MB_LAST_SM_BANK, false);
+            _api.MBReadMemory(MbRegister.MB_LAST_SM_BANK, false);
 
             // Clears the command word so that the next command starts from an idle state.
             _api.MBWriteMemory(0, MbRegister.MB_COMMAND_WORD, false);
@@ -400,7 +398,7 @@ namespace AlgoBdmDesignObsariaS12Z
 
             // Returns true when WaitCommandExecution gives a non-zero value, meaning a pending
             // command or a fail status. So true means failure, not success.
-            return WaitCommandExecution(TIMEOUT_100_MSEC) != 0 ? true : false;
+            return WaitCommandExecution(TIMEOUT_100_MSEC) != 0;
         }
 
         /// <summary>
@@ -426,7 +424,7 @@ namespace AlgoBdmDesignObsariaS12Z
             bdcStatus = (ushort)_api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);
 
             // As in InitializeSequencer, true here means the reset command failed.
-            return mbCmdStatus != 0 ? true : false;
+            return mbCmdStatus != 0;
         }
 
         /// <summary>
@@ -468,9 +466,9 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(MbCommands.READ_BDCSR, MbRegister.MB_COMMAND_WORD, false);
             // Uses the same READ_BDCSR command as ReadBdcStatus. Because PARAM_B is non-zero, the
             // MB also compares the register against PARAM_A.
-            ret.Fail = MbGetStatusWord() != 0 ? true : false;
+            ret.Fail = MbGetStatusWord() != 0;
 
-            if (ret.Fail == true)
+            if (ret.Fail)
             {
                 // Only the low byte of the actual status is returned on failure.
                 ret.ResponseValue = (byte)_api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);
@@ -507,9 +505,9 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(timeout, MbRegister.MB_APP_TIMEOUT, false);
             _api.MBWriteMemory(MbCommands.BDM_ERASE, MbRegister.MB_COMMAND_WORD, false);
             // Polls for as long as the erase timeout passed to the MB.
-            ret.Fail = MbGetStatusWord(timeout) != 0 ? true : false;
+            ret.Fail = MbGetStatusWord(timeout) != 0;
 
-            if (ret.Fail == true)
+            if (ret.Fail)
             {
                 ret.ResponseValue = (byte)_api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);
             }
@@ -578,9 +576,9 @@ namespace AlgoBdmDesignObsariaS12Z
             // Uses the READ_BYTE command. With a non-zero mask in PARAM_C, the MB checks the byte
             // against PARAM_B instead of just reading it.
             _api.MBWriteMemory(MbCommands.READ_BYTE, MbRegister.MB_COMMAND_WORD, false);
-            ret.Fail = MbGetStatusWord() != 0 ? true : false;
+            ret.Fail = MbGetStatusWord() != 0;
 
-            if (ret.Fail == true)
+            if (ret.Fail)
             {
                 ret.ResponseValue = _api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);
             }
@@ -670,7 +668,7 @@ namespace AlgoBdmDesignObsariaS12Z
                 // The chunk data must be in MB RAM before the command word is written, because
                 // writing the command word starts execution.
                 _api.MBWriteMemory(data1KB, MB_DATA_BUFFER_START_ADDRESS, dataChunk);     //data to be stored
-                _api.MBWriteMemory((uint)MbCommands.LOAD2MEM, MbRegister.MB_COMMAND_WORD, false);
+                _api.MBWriteMemory(MbCommands.LOAD2MEM, MbRegister.MB_COMMAND_WORD, false);
 
                 status = MbGetStatusWord();
                 offset += dataChunk;
@@ -712,11 +710,11 @@ namespace AlgoBdmDesignObsariaS12Z
                 _api.MBWriteMemory(areaStartAddress + offset, MbRegister.MB_PARAM_A, false);       //address where the data should be read from
                 _api.MBWriteMemory(dataChunk, MbRegister.MB_DATA_LENGTH, false);                    //number of bytes to verify
                 _api.MBWriteMemory(data1KB, MB_DATA_BUFFER_START_ADDRESS, dataChunk);   //data to be verifyied
-                _api.MBWriteMemory((uint)MbCommands.VERIFY_BLOCK, MbRegister.MB_COMMAND_WORD, false);
+                _api.MBWriteMemory(MbCommands.VERIFY_BLOCK, MbRegister.MB_COMMAND_WORD, false);
 
-                ret.Fail = MbGetStatusWord() != 0 ? true : false;
+                ret.Fail = MbGetStatusWord() != 0;
 
-                if (ret.Fail == true)
+                if (ret.Fail)
                 {
                     UInt32 errorCode = _api.MBReadMemory(MbRegister.MB_ERROR_CODE, false);
                     UInt32 readData = _api.MBReadMemory(MbRegister.MB_ERROR_DATA, false);
@@ -769,11 +767,11 @@ namespace AlgoBdmDesignObsariaS12Z
                 _api.MBWriteMemory(dataChunk, MbRegister.MB_DATA_LENGTH, false);                       //number of bytes to program
                 _api.MBWriteMemory(data1KB, MB_DATA_BUFFER_START_ADDRESS, dataChunk);     //data to be stored
 
-                _api.MBWriteMemory((uint)MbCommands.WRITE_FLASH, MbRegister.MB_COMMAND_WORD, false);
+                _api.MBWriteMemory(MbCommands.WRITE_FLASH, MbRegister.MB_COMMAND_WORD, false);
 
-                ret.Fail = MbGetStatusWord() != 0 ? true : false;
+                ret.Fail = MbGetStatusWord() != 0;
 
-                if (ret.Fail == true)
+                if (ret.Fail)
                 {
                     UInt32 errorCode = _api.MBReadMemory(MbRegister.MB_ERROR_CODE, false);
                     UInt32 readData = _api.MBReadMemory(MbRegister.MB_ERROR_DATA, false);
@@ -817,11 +815,11 @@ namespace AlgoBdmDesignObsariaS12Z
                 _api.MBWriteMemory(areaStartAddress + offset, MbRegister.MB_PARAM_A, false);       //address where the data should be read from
                 _api.MBWriteMemory(dataChunk, MbRegister.MB_DATA_LENGTH, false);                    //number of bytes to read
 
-                _api.MBWriteMemory((uint)MbCommands.READ_BLOCK, MbRegister.MB_COMMAND_WORD, false);
+                _api.MBWriteMemory(MbCommands.READ_BLOCK, MbRegister.MB_COMMAND_WORD, false);
 
                 // The MB must finish the read before the buffer in its RAM is copied out. The wait
                 // is fixed at about 1000 polls.
-                UInt32 mbStatus = MbGetStatusWord(1000);
+                UInt32 mbStatus = MbGetStatusWord(TIMEOUT_1_SEC);
                 if (mbStatus != 0)
                 {
                     return mbStatus;
@@ -860,7 +858,7 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(startAddress, MbRegister.MB_PARAM_A, false);       //address where the data should be read from
 
             _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH, false);    //number of bytes to read in DMA-mode
-            _api.MBWriteMemory((uint)MbCommands.READ_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
+            _api.MBWriteMemory(MbCommands.READ_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
 
             // The host transfer starts only after the command word is written, so the MB is
             // already set up when the data flows.
@@ -881,7 +879,7 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(startAddress, MbRegister.MB_PARAM_A, false);       //address where the data should be read from; also first destination address for the READ_FLASH_DMA with channel0
 
             _api.MBWriteMemory(length, MbRegister.MB_DATA_LENGTH, false);    //number of bytes to read in DMA-mode
-            _api.MBWriteMemory((uint)MbCommands.VERIFY_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
+            _api.MBWriteMemory(MbCommands.VERIFY_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
 
             //now start DMA transfer after MB-preparation process
             MbGetControlWord();       //wait until MB executes the command
@@ -908,7 +906,7 @@ namespace AlgoBdmDesignObsariaS12Z
             _api.MBWriteMemory(areaLength, MbRegister.MB_DATA_LENGTH, false);                       //number of bytes to program
             // The command word is written last. By then all flash-app and area settings are in
             // place for the MB to read.
-            _api.MBWriteMemory((uint)MbCommands.WRITE_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
+            _api.MBWriteMemory(MbCommands.WRITE_FLASH_DMA, MbRegister.MB_COMMAND_WORD, false);
 
             //now start DMA transfer after MB-preparation process
             MbGetControlWord();       //wait until MB executes the command
@@ -944,7 +942,7 @@ namespace AlgoBdmDesignObsariaS12Z
 
             _api.MBWriteMemory(MbCommands.EXEC_CCOB, MbRegister.MB_COMMAND_WORD, false);
             // Waits as long as the timeout given to the flash app.
-            ret.Fail = MbGetStatusWord(timeout) != 0 ? true : false;
+            ret.Fail = MbGetStatusWord(timeout) != 0;
 
             // Device data is read even when the command succeeds, and only its low byte is kept.
             ret.ResponseValue = (byte)_api.MBReadMemory(MbRegister.MB_DEVICE_DATA, false);

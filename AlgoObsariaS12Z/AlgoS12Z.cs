@@ -363,9 +363,6 @@ Continuity test:
         {
             var ops = new Queue<DriverOperation>();
 
-            var jobProcessCase = Convert.ToInt32(JobProcessEnum);
-            var mVCase = MarginVerifySelection;
-
             foreach (var o in PreRegionOperations)
             {
                 if (o.Enabled)
@@ -379,7 +376,7 @@ Continuity test:
 
                 // On Reprogram, the blank check and erase runs before programming, whether or not
                 // any region is enabled.
-                if (jobProcessCase == Convert.ToInt32(JobProgVerifyProcess.Reprogram))
+                if (JobProcessEnum == JobProgVerifyProcess.Reprogram)
                 {
                     ops.Enqueue(new DriverOperation(DriverOperationType.PreRegionProcess, EraseOperation));
 
@@ -390,7 +387,7 @@ Continuity test:
                         // With margin verify enabled, the regions are verified once at
                         // FieldMargin0 and once at FieldMargin1. Normal margin is then restored,
                         // so later reads are not done at a tight margin.
-                        if (mVCase == S12ZAlgoFeatureSelection.Disable)
+                        if (MarginVerifySelection == S12ZAlgoFeatureSelection.Disable)
                         {
                             ops.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, enabledRegions));
                         }
@@ -408,7 +405,7 @@ Continuity test:
 
                 // Uses if rather than else if. Each branch adds its own verify, so the two cases
                 // must stay mutually exclusive.
-                if (jobProcessCase == Convert.ToInt32(JobProgVerifyProcess.VerifyAnyway))
+                if (JobProcessEnum == JobProgVerifyProcess.VerifyAnyway)
                 {
 
                     // Skip verification if no regions are enabled
@@ -416,7 +413,7 @@ Continuity test:
                     {
                         // This verify-only path repeats the margin sequence of the Reprogram
                         // branch; keep the two in step.
-                        if (mVCase == S12ZAlgoFeatureSelection.Disable)
+                        if (MarginVerifySelection == S12ZAlgoFeatureSelection.Disable)
                         {
                             ops.Enqueue(new DriverOperation(DriverOperationType.RegionVerify, null, enabledRegions));
                         }

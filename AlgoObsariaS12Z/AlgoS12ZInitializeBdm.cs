@@ -56,7 +56,7 @@ namespace AlgoObsariaS12Z
             ushort statusBdc;
 
             // Activate BDM with default MCU settings
-            if (_parms.AlgoBdmDesignS12Z.ResetToBdm(_parms.BdmInitIrcFrequency, 0xC000, 0xFDFF, out statusBdc)==true)
+            if (_parms.AlgoBdmDesignS12Z.ResetToBdm(_parms.BdmInitIrcFrequency, 0xC000, 0xFDFF, out statusBdc))
             {
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDM activation failed. BDCSCR: {1:X4}.", _parms.DutId, statusBdc));
             }
@@ -113,7 +113,7 @@ namespace AlgoObsariaS12Z
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDCCSR initialization failed.", _parms.DutId));
             }
             // Increase BDM frequency to maximum.
-            if (_parms.AlgoBdmDesignS12Z.InitializeSequencer(25000000) == true)
+            if (_parms.AlgoBdmDesignS12Z.InitializeSequencer(25000000))
             {
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDM frequency could not be increased.", _parms.DutId));
             }

@@ -301,7 +301,7 @@ namespace AlgoObsariaS12Z
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
                 // Example: map offset 0x800000 plus slice offset 0x600 gives 0x800600. Both values
                 // are truncated to uint.
-                _readStartAddress = (uint)((uint)_currentRegion.MemoryMapOffset + _startOffset);
+                _readStartAddress = (uint)_currentRegion.MemoryMapOffset + _startOffset;
             }
 
             public void EndRange(int[] rangeCrc)

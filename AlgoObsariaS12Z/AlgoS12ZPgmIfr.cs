@@ -65,10 +65,10 @@ namespace AlgoObsariaS12Z
                     // Array.Copy throw.
                     Array.Copy(slice.Data, offset, dataBytes, 0, 8);
                     // Bytes are packed big-endian in pairs. Example: 0x12, 0x34 becomes 0x1234.
-                    uint data0 = ((uint)dataBytes[0] << 8) + (uint)dataBytes[1];
-                    uint data1 = ((uint)dataBytes[2] << 8) + (uint)dataBytes[3];
-                    uint data2 = ((uint)dataBytes[4] << 8) + (uint)dataBytes[5];
-                    uint data3 = ((uint)dataBytes[6] << 8) + (uint)dataBytes[7];
+                    uint data0 = ((uint)dataBytes[0] << 8) + dataBytes[1];
+                    uint data1 = ((uint)dataBytes[2] << 8) + dataBytes[3];
+                    uint data2 = ((uint)dataBytes[4] << 8) + dataBytes[5];
+                    uint data3 = ((uint)dataBytes[6] << 8) + dataBytes[7];
                     MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x07, 0x06, _parms.ProgramTimeout, globAddr + i,
                         (ushort)data0, (ushort)data1, (ushort)data2, (ushort)data3);
                     // A failure stops at the first bad index. Indices written before it stay
@@ -294,7 +294,7 @@ namespace AlgoObsariaS12Z
             {
                 _currentRegion = region;
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
-                _readStartAddress = (uint)((uint)_currentRegion.MemoryMapOffset + _startOffset);
+                _readStartAddress = (uint)_currentRegion.MemoryMapOffset + _startOffset;
             }
 
             public void EndRange(int[] rangeCrc)

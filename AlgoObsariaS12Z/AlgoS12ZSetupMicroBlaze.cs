@@ -55,8 +55,8 @@ namespace AlgoObsariaS12Z
         public void Run()
         {
             // The byte code has to be loaded before the handshake, since the handshake talks to
-            // the running code. The cast needs the design object to implement IMicroBlaze.
-            MicroBlazeHandler.LoadByteCode((IMicroBlaze)_parms.AlgoBdmDesignS12Z, _fpgaApi);
+            // the running code.
+            MicroBlazeHandler.LoadByteCode(_parms.AlgoBdmDesignS12Z, _fpgaApi);
             _parms.AlgoBdmDesignS12Z.HandshakeWithMbCodeAtStartup();
         }
 
