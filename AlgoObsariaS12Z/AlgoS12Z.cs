@@ -37,7 +37,7 @@ namespace AlgoObsariaS12Z
 
             ushort result1;
             // Only the success flag is used here; the value returned in result1 is discarded.
-            if (S12ZParms.AlgoBdmDesignS12Z.ResetToBdm(S12ZParms.BdmInitIrcFrequency, 0xC000, 0xFD00,
+            if (S12ZParms.AlgoBdmDesignS12Z.ResetToBdm(S12ZParms.BdmInitIrcFrequency, S12ZConst.BDCCSR_RESET_VALUE, 0xFD00,
                 out result1))
             {
                 result = true;
@@ -321,15 +321,15 @@ Continuity test:
             
             // EEPROM starts at 0x100000 and spans EepromSize bytes (512), with a step of 4 bytes.
             // The blank check in AlgoS12ZEraseNvm uses the same base address.
-            EEPROM = new AlgoS12ZNvm("EEPROM", 0x100000, EepromSize, 0x0004, 0xFF, morePropertiesForFlash, FpgaApi, S12ZParms);
+            EEPROM = new AlgoS12ZNvm("EEPROM", S12ZConst.S12Z_EEPROM_START_ADDRESS, EepromSize, S12ZConst.S12Z_EEPROM_SECTOR_SIZE, S12ZConst.S12Z_FLASH_BLANK_BYTE, morePropertiesForFlash, FpgaApi, S12ZParms);
             // This region covers 0xFE0000 up to 0xFFFDFF, which is 131072 - 512 = 130560 bytes.
             // The top page is left out here.
-            Flash = new AlgoS12ZNvm("P-Flash", FlashStartAddress, FlashSize - PageSize, PageSize, 0xFF, morePropertiesForFlash, FpgaApi, S12ZParms);
+            Flash = new AlgoS12ZNvm("P-Flash", FlashStartAddress, FlashSize - PageSize, PageSize, S12ZConst.S12Z_FLASH_BLANK_BYTE, morePropertiesForFlash, FpgaApi, S12ZParms);
             // Starts at 0xFE0000 + 0x20000 - 0x200 = 0xFFFE00 and spans one 512-byte page. This
             // page contains the 16-byte configuration field at 0xFFFE00 to 0xFFFE0F.
-            FlashWithConfigField = new AlgoS12ZNvmWithConfigField("P-Flash with Config Field", FlashStartAddress + FlashSize - PageSize, PageSize, PageSize, 0xFF, morePropertiesForFlash, FpgaApi, S12ZParms);
+            FlashWithConfigField = new AlgoS12ZNvmWithConfigField("P-Flash with Config Field", FlashStartAddress + FlashSize - PageSize, PageSize, PageSize, S12ZConst.S12Z_FLASH_BLANK_BYTE, morePropertiesForFlash, FpgaApi, S12ZParms);
             // Spans 0x40 bytes from 0x1FC0C0, written in 8-byte steps.
-            IFR = new AlgoS12ZPgmIfr("Program Once Field", 0x1FC0C0, 0x40, 8, 0xFF, morePropertiesForIfr, FpgaApi, S12ZParms);
+            IFR = new AlgoS12ZPgmIfr("Program Once Field", S12ZConst.S12Z_IFR_START_ADDRESS, S12ZConst.S12Z_IFR_SIZE, S12ZConst.S12Z_FLASH_PHRASE_SIZE, S12ZConst.S12Z_FLASH_BLANK_BYTE, morePropertiesForIfr, FpgaApi, S12ZParms);
 
             // The order of Add calls sets the order of MemoryRegions.
             MemoryRegions.Add(EEPROM);

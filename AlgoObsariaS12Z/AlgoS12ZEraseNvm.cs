@@ -79,7 +79,7 @@ namespace AlgoObsariaS12Z
                     Logger.Info($"DUT {_parms.DutId}: Erase all blocks... ");
 
                     // Erase all
-                    var response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB((byte) 0x8, 0x01, _parms.EraseTimeout);
+                    var response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.ERASE_ALL_BLOCKS, S12ZConst.ERASE_ALL_BLOCKS_PRM_CNT, _parms.EraseTimeout);
 
                     if (response.Fail)
                     {
@@ -88,7 +88,7 @@ namespace AlgoObsariaS12Z
                     // Bits 0 and 1 of the response are the MGSTAT bits, which the error message
                     // names. Either bit set counts as failure even when the command itself
                     // completed.
-                    if ((response.ResponseValue & 0x3) > 0)
+                    if ((response.ResponseValue & S12ZConst.FSTAT_MGSTAT_MASK) > 0)
                     {
                         throw new ViperException(ErrorCodes.EraseVerifyFailed, $"DUT {_parms.DutId}: MGSTAT bits set! Erase All Blocks command failed!");
                     }
@@ -98,7 +98,7 @@ namespace AlgoObsariaS12Z
                     // Its final word, 0xFFFE, puts 0xFE in the security byte at 0xFFFE0F. Per the
                     // footnote, the low bits 10b of that byte mean unsecure. This command's MGSTAT
                     // bits are not checked.
-                    if (_parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x06, 0x06, _parms.ProgramTimeout, 0xFFFE08, 0xFFFF, 0xFFFF,
+                    if (_parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.PROGRAM_FLASH, S12ZConst.PROGRAM_FLASH_PRM_CNT, _parms.ProgramTimeout, S12ZConst.S12Z_FLASH_CONFIG_FIELD_START_ADDRESS, 0xFFFF, 0xFFFF,
                             0xFFFF, 0xFFFE).Fail)
                     {
                         throw new ViperException(ErrorCodes.EraseVerifyFailed, $"DUT {_parms.DutId}: Erase All Blocks command failed!");
@@ -115,30 +115,30 @@ namespace AlgoObsariaS12Z
         public bool Blankcheck()
         {
             // Blank check EEPROM section
-            var response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x02, 0x02, _parms.EraseTimeout, 0x100000, 0x0000, 0x0000, 0x0000, 0x0000);
+            var response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.ERASE_VERIFY_BLOCK, S12ZConst.ERASE_VERIFY_BLOCK_PRM_CNT, _parms.EraseTimeout, S12ZConst.S12Z_EEPROM_START_ADDRESS, 0x0000, 0x0000, 0x0000, 0x0000);
 
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.EraseVerifyFailed, $"DUT {_parms.DutId}: Execution of EEPROM blank check failed!");
             }
 
-            if ((response.ResponseValue & 0x3) > 0)
+            if ((response.ResponseValue & S12ZConst.FSTAT_MGSTAT_MASK) > 0)
             {
                 Logger.Info($"DUT {_parms.DutId}: EEPROM not blank!");
                 return false;
             }
 
             // Blank check P-Flash section (without last sector
-            var maxPhraseToCheck = (ushort)((_parms.FlashSize - 512) / 8 + 1);
+            var maxPhraseToCheck = (ushort)((_parms.FlashSize - S12ZConst.S12Z_FLASH_SECTOR_SIZE) / S12ZConst.S12Z_FLASH_PHRASE_SIZE + 1);
 
-            response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x03, 0x03, _parms.EraseTimeout, _parms.FlashStartAddress, maxPhraseToCheck, 0, 0, 0);
+            response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.ERASE_VERIFY_P_SECTION, S12ZConst.ERASE_VERIFY_P_SECTION_PRM_CNT, _parms.EraseTimeout, _parms.FlashStartAddress, maxPhraseToCheck, 0, 0, 0);
 
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.EraseVerifyFailed, $"DUT {_parms.DutId}: Execution of Flash blank check failed!");
             }
 
-            if ((response.ResponseValue & 0x3) > 0)
+            if ((response.ResponseValue & S12ZConst.FSTAT_MGSTAT_MASK) > 0)
             {
                 Logger.Info($"DUT {_parms.DutId}: P-FLASH not blank!");
                 return false;
@@ -152,20 +152,20 @@ namespace AlgoObsariaS12Z
             }
 
             // Blank check last sector
-            maxPhraseToCheck = 512 / 8 - 2;
+            maxPhraseToCheck = (ushort)(S12ZConst.S12Z_FLASH_SECTOR_SIZE / S12ZConst.S12Z_FLASH_PHRASE_SIZE - 2);
 
             // 0x1000000 - 512 + 16 = 0xFFFE10, just past the 16-byte configuration field. This is
             // fixed to the top of the address space and does not depend on FlashSize.
-            var lastSectorStartAddress = (uint)(0x1000000 - 512 + 16);
+            var lastSectorStartAddress = (uint)(0x1000000 - S12ZConst.S12Z_FLASH_SECTOR_SIZE + 16);
 
-            response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x03, 0x03, _parms.EraseTimeout, lastSectorStartAddress, maxPhraseToCheck, 0, 0, 0);
+            response = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.ERASE_VERIFY_P_SECTION, S12ZConst.ERASE_VERIFY_P_SECTION_PRM_CNT, _parms.EraseTimeout, lastSectorStartAddress, maxPhraseToCheck, 0, 0, 0);
 
             if (response.Fail)
             {
                 throw new ViperException(ErrorCodes.EraseVerifyFailed, $"DUT {_parms.DutId}: Execution of Flash blank check failed!");
             }
 
-            if ((response.ResponseValue & 0x3) > 0)
+            if ((response.ResponseValue & S12ZConst.FSTAT_MGSTAT_MASK) > 0)
             {
                 Logger.Info($"DUT {_parms.DutId}: Last P-FLASH sector not blank!");
                 return false;

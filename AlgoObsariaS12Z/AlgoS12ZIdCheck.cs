@@ -63,7 +63,7 @@ namespace AlgoObsariaS12Z
         {
             uint tempVal = 0;
             // Verify expected Part ID with current Part ID
-            if(_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, 0x0) != 0)  // PARTID
+            if(_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, S12ZConst.S12Z_PARTID_ADDRESS) != 0)  // PARTID
             {
                 throw new ViperException(ErrorCodes.AccessError, string.Format("DUT {0}: Failed to read PARTID register.", _parms.DutId));
             }
@@ -80,7 +80,7 @@ namespace AlgoObsariaS12Z
             }
 
             // Read internal RC oscillator factory trim
-            if (_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, 0x6D8) != 0)  // CPMUIRCTRIM
+            if (_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, S12ZConst.S12Z_TRIM_ADDRESS) != 0)  // CPMUIRCTRIM
             {
                 throw new ViperException(ErrorCodes.AccessError, string.Format("DUT {0}: Failed to read CPMUIRCTRIM register.", _parms.DutId));
             }

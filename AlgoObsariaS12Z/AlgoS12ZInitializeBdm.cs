@@ -56,12 +56,12 @@ namespace AlgoObsariaS12Z
             ushort statusBdc;
 
             // Activate BDM with default MCU settings
-            if (_parms.AlgoBdmDesignS12Z.ResetToBdm(_parms.BdmInitIrcFrequency, 0xC000, 0xFDFF, out statusBdc))
+            if (_parms.AlgoBdmDesignS12Z.ResetToBdm(_parms.BdmInitIrcFrequency, S12ZConst.BDCCSR_RESET_VALUE, S12ZConst.BDCCSR_MASK, out statusBdc))
             {
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDM activation failed. BDCSCR: {1:X4}.", _parms.DutId, statusBdc));
             }
             // Bit 0x0200 of the returned status set means unsecured; clear means secured.
-            if( (statusBdc & 0x0200) == 0)  // Device is secure
+            if( (statusBdc & S12ZConst.BDCCSR_UNSEC) == 0)  // Device is secure
             {
                 _deviceData.DeviceSecured = true;
                 S12ZHelper.WriteDebugLine("DUT {0} is secure.", _parms.DutId);
@@ -107,7 +107,7 @@ namespace AlgoObsariaS12Z
                 }
             }
             // Set required BDCSCR value after register setting since some bit might be set/clear on write to a register.
-            writeResult = _parms.AlgoBdmDesignS12Z.WriteBdc(0x8400);
+            writeResult = _parms.AlgoBdmDesignS12Z.WriteBdc(S12ZConst.BDCCSR_ENBDC_CLKSW);
             if (writeResult != 0)
             {
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDCCSR initialization failed.", _parms.DutId));
@@ -118,10 +118,10 @@ namespace AlgoObsariaS12Z
                 throw new ViperException(ErrorCodes.ApiErrorClearDioDaq, string.Format("DUT {0}: BDM frequency could not be increased.", _parms.DutId));
             }
             // Verify BDCCSR after changing clock
-            response = _parms.AlgoBdmDesignS12Z.VerifyBdcStatus(0xC600, 0xFDFF);
+            response = _parms.AlgoBdmDesignS12Z.VerifyBdcStatus(S12ZConst.BDCCSR_WORK_VALUE, S12ZConst.BDCCSR_MASK);
             if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.VerifyError, string.Format("DUT {0}: BDCCSR Verify Fail - Expected: 0x{1:X4}, Actual: 0x{2:X4}.", _parms.DutId, (ushort)0xC600, response.ResponseValue));
+                throw new ViperException(ErrorCodes.VerifyError, string.Format("DUT {0}: BDCCSR Verify Fail - Expected: 0x{1:X4}, Actual: 0x{2:X4}.", _parms.DutId, S12ZConst.BDCCSR_WORK_VALUE, response.ResponseValue));
             }
 
             // The flash helper is loaded only when JobProcess is 0 and a driver is configured. It

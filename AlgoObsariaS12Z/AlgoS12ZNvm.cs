@@ -32,7 +32,7 @@ namespace AlgoObsariaS12Z
             private IAlgoFpgaApi _fpgaApi;
             private uint _startOffset;
             private uint _inputDataLen;
-            private byte _flashCmd; // PFlash = 0x06 (BITMASS_PROGRAM), DFlash = 0x11 (BITMASS_EEPROM)
+            private byte _flashCmd; // P-Flash: PROGRAM_FLASH, EEPROM: PROGRAM_EE
             public long SliceSize { get; set; }
 
             private bool _enabled = true;
@@ -83,11 +83,11 @@ namespace AlgoObsariaS12Z
                 // program-flash command, so one region must not straddle that boundary.
                 if (_startOffset < _parms.FlashStartAddress)
                 {
-                    _flashCmd = 0x11; // BITMASS_EEPROM;
+                    _flashCmd = S12ZConst.PROGRAM_EE;
                 }
                 else
                 {
-                    _flashCmd = 0x06; // BITMASS_PROGRAM;
+                    _flashCmd = S12ZConst.PROGRAM_FLASH;
                 }
            }
 

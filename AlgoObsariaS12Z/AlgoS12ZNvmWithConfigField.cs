@@ -98,7 +98,7 @@ namespace AlgoObsariaS12Z
                     S12ZHelper.WriteDebugLine($"DUT{_parms.DutId}: Erase last sector...");
                     // The erase is aimed at address 0x00FFFE08 and uses the erase timeout, not the
                     // program timeout.
-                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x0a, 0x02, _parms.EraseTimeout, 0x00FFFE08, 0x0000,
+                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.ERASE_P_SECTOR, S12ZConst.ERASE_P_SECTOR_PRM_CNT, _parms.EraseTimeout, S12ZConst.S12Z_FLASH_CONFIG_FIELD_START_ADDRESS, 0x0000,
                         0x0000, 0x0000, 0x0000);
                     // Any failed erase aborts the write before the DMA transfer is started.
                     if (retVal.Fail)
@@ -109,7 +109,7 @@ namespace AlgoObsariaS12Z
                 }
 
                 // _startOffset is the target address with MemoryMapOffset added, as in Read.
-                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startOffset, _inputDataLen, _parms.ProgramTimeout, 0x6,
+                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startOffset, _inputDataLen, _parms.ProgramTimeout, S12ZConst.PROGRAM_FLASH,
                     _parms.FlashDriver.DataBufferAddress, _parms.FlashDriver.DataBufferLength);
 
                 S12ZHelper.WriteDebugLine(

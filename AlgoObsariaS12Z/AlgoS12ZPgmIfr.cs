@@ -56,7 +56,7 @@ namespace AlgoObsariaS12Z
                     $"DUT{_parms.DutId}: Entering BeginWrite (ProgramIfr): start addr {_startOffset:X}, length {_inputDataLen:X}");
                 // Example: offset 24 gives index 3 and offset 72 gives index 1. Only the offset
                 // modulo 64 counts, so the index range is 0 to 7.
-                uint globAddr = (_startOffset % 64) / 8;
+                uint globAddr = (_startOffset % S12ZConst.S12Z_IFR_SIZE) / S12ZConst.S12Z_FLASH_PHRASE_SIZE;
                 byte[] dataBytes = new byte[8];
                 uint offset = 0;
                 for (uint i = 0; i < slice.NumberOfSlices; i++)
@@ -69,7 +69,7 @@ namespace AlgoObsariaS12Z
                     uint data1 = ((uint)dataBytes[2] << 8) + dataBytes[3];
                     uint data2 = ((uint)dataBytes[4] << 8) + dataBytes[5];
                     uint data3 = ((uint)dataBytes[6] << 8) + dataBytes[7];
-                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x07, 0x06, _parms.ProgramTimeout, globAddr + i,
+                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.PROGRAM_ONCE, S12ZConst.PROGRAM_ONCE_PRM_CNT, _parms.ProgramTimeout, globAddr + i,
                         (ushort)data0, (ushort)data1, (ushort)data2, (ushort)data3);
                     // A failure stops at the first bad index. Indices written before it stay
                     // programmed, because this area cannot be erased.
@@ -153,14 +153,14 @@ namespace AlgoObsariaS12Z
                 S12ZHelper.WriteDebugLine(
                     $"DUT{_parms.DutId}: Entering BeginWrite (VerifyIfr): addr {_startOffset:X}, length {_inputDataLen:X}");
 
-                uint globAddr = (_startOffset % 64) / 8;
+                uint globAddr = (_startOffset % S12ZConst.S12Z_IFR_SIZE) / S12ZConst.S12Z_FLASH_PHRASE_SIZE;
                 byte[] dataBytes = new byte[8];
                 byte[] targetBytes = new byte[8];
                 uint offset = 0;
                 for (uint i = 0; i < slice.NumberOfSlices; i++)
                 {
                     // Each index needs its own command before its 8 bytes can be read back.
-                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x04, 0x02, _parms.ProgramTimeout, globAddr + i,
+                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.READ_ONCE, S12ZConst.READ_ONCE_PRM_CNT, _parms.ProgramTimeout, globAddr + i,
                         0x0000, 0x0000, 0x0000, 0x0000);
                     if (retVal.Fail)
                     {
@@ -262,14 +262,14 @@ namespace AlgoObsariaS12Z
                 S12ZHelper.WriteDebugLine($"DUT{_parms.DutId}: Entering Read: addr 0x{_readStartAddress:X}, length 0x{reqLen:X}");
                 // Uses the absolute address, but only its value modulo 64 matters. Example:
                 // 0x800018 gives index 3.
-                uint globAddr = (_readStartAddress % 64) / 8;
+                uint globAddr = (_readStartAddress % S12ZConst.S12Z_IFR_SIZE) / S12ZConst.S12Z_FLASH_PHRASE_SIZE;
                 byte[] dataBytes = new byte[8];
                 uint offset = 0;
                 // The record count comes from the byte length. Example: 0x40 bytes gives 8
                 // records, and any remainder beyond a multiple of 8 is not read.
                 for (uint i = 0; i < reqLen / 8; i++)
                 {
-                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(0x04, 0x02, _parms.ProgramTimeout, globAddr + i,
+                    MbApiResponse retVal = _parms.AlgoBdmDesignS12Z.ExecuteCCOB(S12ZConst.READ_ONCE, S12ZConst.READ_ONCE_PRM_CNT, _parms.ProgramTimeout, globAddr + i,
                         0x0000, 0x0000, 0x0000, 0x0000);
                     if (retVal.Fail)
                     {
