@@ -35,10 +35,10 @@ namespace AlgoObsariaS12Z
 
             PowerUp.Run();
 
-            ushort result1;
-            // Only the success flag is used here; the value returned in result1 is discarded.
+            ushort bdcStatus;
+            // Only the success flag is used here; the value returned in bdcStatus is discarded.
             if (S12ZParms.AlgoBdmDesignS12Z.ResetToBdm(S12ZParms.BdmInitIrcFrequency, S12ZConst.BDCCSR_RESET_VALUE, 0xFD00,
-                out result1))
+                out bdcStatus))
             {
                 result = true;
             }

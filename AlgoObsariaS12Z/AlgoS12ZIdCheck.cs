@@ -61,15 +61,15 @@ namespace AlgoObsariaS12Z
 
         public void Run()
         {
-            uint tempVal = 0;
+            uint registerValue = 0;
             // Verify expected Part ID with current Part ID
-            if(_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, S12ZConst.S12Z_PARTID_ADDRESS) != 0)  // PARTID
+            if(_parms.AlgoBdmDesignS12Z.ReadDword(ref registerValue, S12ZConst.S12Z_PARTID_ADDRESS) != 0)  // PARTID
             {
                 throw new ViperException(ErrorCodes.AccessError, string.Format("DUT {0}: Failed to read PARTID register.", _parms.DutId));
             }
             // The raw 32-bit read is stored before the comparison below, so PartId holds the
             // actual value even when the mismatch exception is thrown.
-            _deviceData.PartId = tempVal;
+            _deviceData.PartId = registerValue;
 
             string InfoMsg = string.Format("DUT {0}: PARTID=0x{1:X8}", _parms.DutId, _deviceData.PartId);
             // Zero means no expected value was configured, so any part ID passes; a chip whose
@@ -80,14 +80,14 @@ namespace AlgoObsariaS12Z
             }
 
             // Read internal RC oscillator factory trim
-            if (_parms.AlgoBdmDesignS12Z.ReadDword(ref tempVal, S12ZConst.S12Z_TRIM_ADDRESS) != 0)  // CPMUIRCTRIM
+            if (_parms.AlgoBdmDesignS12Z.ReadDword(ref registerValue, S12ZConst.S12Z_TRIM_ADDRESS) != 0)  // CPMUIRCTRIM
             {
                 throw new ViperException(ErrorCodes.AccessError, string.Format("DUT {0}: Failed to read CPMUIRCTRIM register.", _parms.DutId));
             }
             // The trim is taken from bits 16..25 of the dword read at 0x6D8; for example, a read
             // of 0x02A50000 gives 0x2A5. The cast to ushort is lossless because the mask limits it
             // to 10 bits.
-            _deviceData.IrcTrimValue = (ushort)((tempVal >> 16) & 0x3FF);
+            _deviceData.IrcTrimValue = (ushort)((registerValue >> 16) & 0x3FF);
             InfoMsg = InfoMsg + string.Format(", IRCTRIM=0x{0:X4}", _deviceData.IrcTrimValue);
             // The ID and trim are logged as one line only after both reads succeed; a failed trim
             // read logs nothing.

@@ -30,7 +30,7 @@ namespace AlgoObsariaS12Z
         {
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
-            private uint _startOffset;
+            private uint _startAddress;
             private uint _inputDataLen;
             private byte _flashCmd; // P-Flash: PROGRAM_FLASH, EEPROM: PROGRAM_EE
             public long SliceSize { get; set; }
@@ -51,26 +51,26 @@ namespace AlgoObsariaS12Z
                 // The length is slice count times slice size cast to uint. For example, 4 slices
                 // of 0x200 bytes gives 0x800.
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
-                S12ZHelper.WriteDebugLine("DUT{0}: Entering BeginWrite (Program): start addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Entering BeginWrite (Program): start addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
 
                 // The return value is not checked; a failed start surfaces only through MbWaitDma
                 // in EndWrite.
-                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startOffset, _inputDataLen, _parms.ProgramTimeout, _flashCmd, _parms.FlashDriver.DataBufferAddress, _parms.FlashDriver.DataBufferLength);
+                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startAddress, _inputDataLen, _parms.ProgramTimeout, _flashCmd, _parms.FlashDriver.DataBufferAddress, _parms.FlashDriver.DataBufferLength);
 
-                S12ZHelper.WriteDebugLine("DUT{0}: Leaving BeginWrite (Program): start addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Leaving BeginWrite (Program): start addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
             }
 
             public void EndWrite(IMultiSlice slice)
             {
-                S12ZHelper.WriteDebugLine("DUT{0}: Entering EndWrite (Program) addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Entering EndWrite (Program) addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
                 MbApiResponse response = _parms.AlgoBdmDesignS12Z.MbWaitDma();
                 if (response.Fail)
                 {
                     // The reported end address uses slice.Length, while the transfer used
                     // _inputDataLen; the two agree only if Length equals slices times slice size.
-                    throw new ViperException(ErrorCodes.ProgramFail, string.Format("DUT {0}: Program Flash failed in address range 0x{1:X}-0x{2:X}. {3}", _parms.DutId, _startOffset, _startOffset + slice.Length - 1, response.ResponseString));
+                    throw new ViperException(ErrorCodes.ProgramFail, string.Format("DUT {0}: Program Flash failed in address range 0x{1:X}-0x{2:X}. {3}", _parms.DutId, _startAddress, _startAddress + slice.Length - 1, response.ResponseString));
                 }
-                S12ZHelper.WriteDebugLine("DUT{0}: Leaving EndWrite (Program) addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Leaving EndWrite (Program) addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
@@ -78,10 +78,10 @@ namespace AlgoObsariaS12Z
                 _currentRegion = region;
                 // The target address adds the region's MemoryMapOffset, as the read path does; the
                 // DMA call receives this address as given.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
-                // Offsets below FlashStartAddress take the data-flash command and all others the
+                _startAddress = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
+                // Addresses below FlashStartAddress take the data-flash command and all others the
                 // program-flash command, so one region must not straddle that boundary.
-                if (_startOffset < _parms.FlashStartAddress)
+                if (_startAddress < _parms.FlashStartAddress)
                 {
                     _flashCmd = S12ZConst.PROGRAM_EE;
                 }
@@ -141,7 +141,7 @@ namespace AlgoObsariaS12Z
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             IMemoryRegion _currentRegion;
-            private uint _startOffset;
+            private uint _startAddress;
             private uint _inputDataLen;
             public long SliceSize { get; set; }
 
@@ -158,27 +158,27 @@ namespace AlgoObsariaS12Z
             public void BeginWrite(IMultiSlice slice)
             {
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
-                S12ZHelper.WriteDebugLine("DUT{0}: Entering BeginWrite Verify): addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
-                _parms.AlgoBdmDesignS12Z.StartVerifyMemoryDma(_startOffset, _inputDataLen);
-                S12ZHelper.WriteDebugLine("DUT{0}: Leaving BeginWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Entering BeginWrite Verify): addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
+                _parms.AlgoBdmDesignS12Z.StartVerifyMemoryDma(_startAddress, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Leaving BeginWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
             }
 
             public void EndWrite(IMultiSlice slice)
             {
-                S12ZHelper.WriteDebugLine("DUT{0}: Entering EndWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Entering EndWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
                 MbApiResponse response = _parms.AlgoBdmDesignS12Z.MbWaitDma();
                 if (response.Fail)
                 {
-                    throw new ViperException(ErrorCodes.VerifyError, string.Format("DUT {0}: Verify Flash failed in address range 0x{1:X}-0x{2:X}. {3}", _parms.DutId, _startOffset, _startOffset + slice.Length - 1, response.ResponseString));
+                    throw new ViperException(ErrorCodes.VerifyError, string.Format("DUT {0}: Verify Flash failed in address range 0x{1:X}-0x{2:X}. {3}", _parms.DutId, _startAddress, _startAddress + slice.Length - 1, response.ResponseString));
                 }
-                S12ZHelper.WriteDebugLine("DUT{0}: Leaving EndWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startOffset, _inputDataLen);
+                S12ZHelper.WriteDebugLine("DUT{0}: Leaving EndWrite (Verify): addr {1:X}, length {2:X}", _parms.DutId, _startAddress, _inputDataLen);
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
                 // As in programming, the address adds MemoryMapOffset.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
+                _startAddress = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)

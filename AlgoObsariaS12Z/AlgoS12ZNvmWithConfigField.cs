@@ -33,14 +33,14 @@ namespace AlgoObsariaS12Z
         {
             // The defaults are 0xFE for the security byte and 0xFF for the other three. BeginWrite
             // compares the image against this same pattern, so the two must change together.
-            byte[] cfg1 = { 0xfe };
-            byte[] cfg2 = { 0xff };
+            byte[] unsecuredByte = { 0xfe };
+            byte[] blankByte = { 0xff };
             // The four bytes sit at consecutive addresses 0xFFFE0C to 0xFFFE0F: flash protection,
             // EEPROM protection, option, then security.
-            FSecByte = new ImageSpecialFeature(cfg1, 0xfffe0f, 1);
-            FOptByte = new ImageSpecialFeature(cfg2, 0xfffe0e, 1);
-            EeProtByte = new ImageSpecialFeature(cfg2, 0xfffe0d, 1);
-            FlashProtByte = new ImageSpecialFeature(cfg2, 0xfffe0c, 1);
+            FSecByte = new ImageSpecialFeature(unsecuredByte, 0xfffe0f, 1);
+            FOptByte = new ImageSpecialFeature(blankByte, 0xfffe0e, 1);
+            EeProtByte = new ImageSpecialFeature(blankByte, 0xfffe0d, 1);
+            FlashProtByte = new ImageSpecialFeature(blankByte, 0xfffe0c, 1);
 
             // Only the operation types are registered here. Each one gets its region and start
             // slice later, through BeginRange.
@@ -59,7 +59,7 @@ namespace AlgoObsariaS12Z
             protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
-            private uint _startOffset;
+            private uint _startAddress;
             private uint _inputDataLen;
             private IMemoryRegion _currentRegion;
 
@@ -73,7 +73,7 @@ namespace AlgoObsariaS12Z
             }
 
             /// <summary>
-            /// BeginRange must run first. Before it, _currentRegion is null and _startOffset is
+            /// BeginRange must run first. Before it, _currentRegion is null and _startAddress is
             /// zero.
             /// </summary>
             public void BeginWrite(IMultiSlice slice)
@@ -82,7 +82,7 @@ namespace AlgoObsariaS12Z
                 // truncates lengths of 4 GiB or more.
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Entering BeginWrite (Program): start addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Entering BeginWrite (Program): start addr {_startAddress:X}, length {_inputDataLen:X}");
 
                 // Seven 0xFF bytes and then 0xFE. This is the default byte pattern set in the
                 // constructor, in ascending address order.
@@ -108,18 +108,18 @@ namespace AlgoObsariaS12Z
                     }
                 }
 
-                // _startOffset is the target address with MemoryMapOffset added, as in Read.
-                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startOffset, _inputDataLen, _parms.ProgramTimeout, S12ZConst.PROGRAM_FLASH,
+                // The target address has MemoryMapOffset added, as in Read.
+                _parms.AlgoBdmDesignS12Z.StartWriteFlashDma(_startAddress, _inputDataLen, _parms.ProgramTimeout, S12ZConst.PROGRAM_FLASH,
                     _parms.FlashDriver.DataBufferAddress, _parms.FlashDriver.DataBufferLength);
 
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Leaving BeginWrite (Program): start addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Leaving BeginWrite (Program): start addr {_startAddress:X}, length {_inputDataLen:X}");
             }
 
             public void EndWrite(IMultiSlice slice)
             {
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Entering EndWrite (Program) addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Entering EndWrite (Program) addr {_startAddress:X}, length {_inputDataLen:X}");
                 // Blocks until the DMA transfer started in BeginWrite finishes. A failure is only
                 // reported here, not in BeginWrite.
                 MbApiResponse rsp = _parms.AlgoBdmDesignS12Z.MbWaitDma();
@@ -127,11 +127,11 @@ namespace AlgoObsariaS12Z
                 if (rsp.Fail)
                 {
                     throw new ViperException(ErrorCodes.FlashOper_Program_Flash_Failed,
-                        $"DUT {_parms.DutId}: Program Flash failed in address range 0x{_startOffset:X}-0x{_startOffset + slice.Length - 1:X}. {rsp.ResponseString}");
+                        $"DUT {_parms.DutId}: Program Flash failed in address range 0x{_startAddress:X}-0x{_startAddress + slice.Length - 1:X}. {rsp.ResponseString}");
                 }
 
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Leaving EndWrite (Program) addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Leaving EndWrite (Program) addr {_startAddress:X}, length {_inputDataLen:X}");
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
@@ -139,7 +139,7 @@ namespace AlgoObsariaS12Z
                 _currentRegion = region;
                 // Example: start slice 1 with 0x200-byte slices at map offset 0xFE0000 gives 0xFE0200.
                 // The sum is truncated to uint.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
+                _startAddress = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)
@@ -180,7 +180,7 @@ namespace AlgoObsariaS12Z
             private S12ZParms _parms;
             private IAlgoFpgaApi _fpgaApi;
             private IMemoryRegion _currentRegion;
-            private uint _startOffset;
+            private uint _startAddress;
             private uint _inputDataLen;
 
             public long SliceSize { get; set; }
@@ -196,37 +196,37 @@ namespace AlgoObsariaS12Z
             {
                 _inputDataLen = (uint)(slice.NumberOfSlices * _currentRegion.SliceSizeBytes);
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Entering BeginWrite Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Entering BeginWrite Verify): addr {_startAddress:X}, length {_inputDataLen:X}");
 
                 // The data to compare is not passed here; only the target address and the length
                 // are.
-                _parms.AlgoBdmDesignS12Z.StartVerifyMemoryDma(_startOffset, _inputDataLen);
+                _parms.AlgoBdmDesignS12Z.StartVerifyMemoryDma(_startAddress, _inputDataLen);
 
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Leaving BeginWrite (Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Leaving BeginWrite (Verify): addr {_startAddress:X}, length {_inputDataLen:X}");
             }
 
             public void EndWrite(IMultiSlice slice)
             {
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Entering EndWrite (Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Entering EndWrite (Verify): addr {_startAddress:X}, length {_inputDataLen:X}");
                 // Verify mismatches surface only through this response, as a verify failure.
                 MbApiResponse rsp = _parms.AlgoBdmDesignS12Z.MbWaitDma();
 
                 if (rsp.Fail)
                 {
                     throw new ViperException(ErrorCodes.FlashOper_Verify_Flash_Failed,
-                        $"DUT {_parms.DutId}: Verify Flash failed in address range 0x{_startOffset:X}-0x{_startOffset + slice.Length - 1:X}. {rsp.ResponseString}");
+                        $"DUT {_parms.DutId}: Verify Flash failed in address range 0x{_startAddress:X}-0x{_startAddress + slice.Length - 1:X}. {rsp.ResponseString}");
                 }
 
                 S12ZHelper.WriteDebugLine(
-                    $"DUT{_parms.DutId}: Leaving EndWrite (Verify): addr {_startOffset:X}, length {_inputDataLen:X}");
+                    $"DUT{_parms.DutId}: Leaving EndWrite (Verify): addr {_startAddress:X}, length {_inputDataLen:X}");
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
+                _startAddress = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc)

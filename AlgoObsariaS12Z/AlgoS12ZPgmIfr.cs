@@ -170,8 +170,8 @@ namespace AlgoObsariaS12Z
 
                     // Always reads 8 bytes from address 912 after the command. A return value of 0
                     // means success.
-                    uint rspLen = _parms.AlgoBdmDesignS12Z.ReadMemoryNoDma(912, 8, dataBytes);
-                    if (rspLen != 0)
+                    uint readStatus = _parms.AlgoBdmDesignS12Z.ReadMemoryNoDma(912, 8, dataBytes);
+                    if (readStatus != 0)
                     {
                         throw new ViperException(ErrorCodes.FlashOper_Verify_Flash_Failed,
                             $"DUT {_parms.DutId}: Failed reading in address range 0x{_startOffset:X}-0x{_startOffset + _inputDataLen - 1:X}.");
@@ -278,8 +278,8 @@ namespace AlgoObsariaS12Z
                     }
 
                     // The same fixed 8-byte read from 912 as in verify.
-                    uint rspLen = _parms.AlgoBdmDesignS12Z.ReadMemoryNoDma(912, 8, dataBytes);
-                    if (rspLen != 0)
+                    uint readStatus = _parms.AlgoBdmDesignS12Z.ReadMemoryNoDma(912, 8, dataBytes);
+                    if (readStatus != 0)
                     {
                         throw new ViperException(ErrorCodes.FlashOper_Read_Flash_Failed,
                             $"DUT {_parms.DutId}: Failed reading in address range 0x{_readStartAddress:X}-0x{_readStartAddress + reqLen - 1:X}.");
